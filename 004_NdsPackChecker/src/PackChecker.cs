@@ -74,6 +74,12 @@ namespace NdsPackChecker
 
 		private bool _has812 = false;
 
+		static PackChecker()
+		{
+			// Code page 1251 is not built into .NET; its provider is registered once for Process.
+			Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+		}
+
 		public void Check(Stream mainStream, List<string> attachesName)
 		{
 			try
