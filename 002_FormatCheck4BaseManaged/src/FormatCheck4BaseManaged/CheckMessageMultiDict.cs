@@ -163,6 +163,19 @@ namespace FormatCheck4BaseManaged
         public unsafe CheckMessagePX(std.NativeCheckMessageMultiDict* ptr) : base(ptr)
         {
         }
+
+        /// <summary>
+        /// A new native message of the checker type and level, its fields under file, text and xpath.
+        /// </summary>
+        public unsafe CheckMessagePX(CheckerType checkerType, FormatCheck4PX_Interfaces.ResultLevel level, string fileName, string text, string xpath)
+            : base(Module1.NewCheckMessage())
+        {
+            FormatCheck.ResultLevel nativeLevel;
+            Module1.SetCheckMessageKind(getNativeContainerRawPtr(), CheckerM2N(checkerType), *KeyM2N(&nativeLevel, &level));
+            Add("file", fileName);
+            Add("text", text);
+            Add("xpath", xpath);
+        }
     }
 
     public partial class CheckMessageEnumerator : IEnumerator<KeyValuePair<string, ICollection<string>>>
