@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Text;
+using FormatCheck.Managed;
 using NdsPackChecker;
 
 namespace Example
@@ -17,8 +19,10 @@ namespace Example
             {
                 case "pack":
                     return Pack(args[1], args.Skip(2).ToList());
+                case "source":
+                    return Source(args[1]);
                 default:
-                    Console.Error.WriteLine("usage: pack <main.xml> [attachment name ...]");
+                    Console.Error.WriteLine("usage: pack <main.xml> [attachment name ...] | source <file.xml>");
                     return 2;
             }
         }
@@ -33,6 +37,28 @@ namespace Example
                 new PackChecker().Check(stream, attachesName);
             }
             Console.WriteLine(File.ReadAllText(mainFile, Encoding.GetEncoding(1251)));
+            return 0;
+        }
+
+        /// <summary>
+        /// Hands the file to Nds2015SourceFile as the engine does, as a native wide string and a native
+        /// stream, and prints what the converter would get.
+        /// </summary>
+        private static unsafe int Source(string file)
+        {
+            using (var content = new FileStream(file, FileMode.Open, FileAccess.Read))
+            {
+                GCHandle nativeStream = GCHandle.Alloc(content);
+                Nds2015SourceFile source;
+                fixed (char* nativeName = file)
+                {
+                    source = new Nds2015SourceFile((std.cv*)nativeName, (std.jc*)GCHandle.ToIntPtr(nativeStream));
+                }
+                Console.WriteLine("Filename: " + source.Filename);
+                Console.Out.Flush();
+                source.CreateContentStream().CopyTo(Console.OpenStandardOutput());
+                nativeStream.Free();
+            }
             return 0;
         }
     }

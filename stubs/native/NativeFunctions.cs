@@ -45,6 +45,16 @@ internal partial class Module1
         *result = (FormatCheck.ResultLevel)level;
     }
 
+    internal static unsafe char* efq(std.cv* str)
+    {
+        return (char*)str;
+    }
+
+    internal static unsafe string fox(std.cv* str)
+    {
+        return new string(efq(str));
+    }
+
     /// <summary>
     /// A new 8-byte handle to the native object.
     /// </summary>
