@@ -3,7 +3,11 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Xml.Linq;
+using System.Xml.XPath;
 using FormatCheck.Managed;
+using FormatCheck4BaseManaged;
+using NdsCawsCheck;
 using NdsPackChecker;
 
 namespace Example
@@ -21,8 +25,10 @@ namespace Example
                     return Pack(args[1], args.Skip(2).ToList());
                 case "source":
                     return Source(args[1]);
+                case "caws":
+                    return args[1] == "--settings" ? Caws(args[2], args.Skip(3)) : Caws(null, args.Skip(1));
                 default:
-                    Console.Error.WriteLine("usage: pack <main.xml> [attachment name ...] | source <file.xml>");
+                    Console.Error.WriteLine("usage: pack <main.xml> [attachment name ...] | source <file.xml> | caws [--settings <file>] <document.xml> ...");
                     return 2;
             }
         }
@@ -37,6 +43,37 @@ namespace Example
                 new PackChecker().Check(stream, attachesName);
             }
             Console.WriteLine(File.ReadAllText(mainFile, Encoding.GetEncoding(1251)));
+            return 0;
+        }
+
+        /// <summary>
+        /// Checks the counterparties of the documents as the engine does: a batch of documents, each with
+        /// fc_knd from its Документ/@КНД, the batch settings in the main dictionary; prints the protocol.
+        /// </summary>
+        private static int Caws(string settingsFile, System.Collections.Generic.IEnumerable<string> documentFiles)
+        {
+            // The checker comes first: it makes code page 1251 readable.
+            var checker = new CheckerNP();
+            var batch = new ManagedDocumentBatch();
+            if (settingsFile != null)
+            {
+                batch.GetMainDictionary().Add("formatcheck_batch_settings", File.ReadAllText(settingsFile));
+            }
+            foreach (var file in documentFiles)
+            {
+                var document = new ManagedDocument(file);
+                var knd = (string)XDocument.Load(file).XPathEvaluate("string(/*/Документ/@КНД)");
+                if (knd != "")
+                {
+                    document.Dictionary().Add("fc_knd", knd);
+                }
+                batch.Add(Path.GetFileName(file), document);
+            }
+            using (var result = new CheckResultPX())
+            {
+                checker.validate(batch, result);
+                Console.Write(result.GetProtocol());
+            }
             return 0;
         }
 

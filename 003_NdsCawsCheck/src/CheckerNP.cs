@@ -21,6 +21,12 @@ namespace NdsCawsCheck
         /// </summary>
         private readonly Guid _instance;
 
+        static CheckerNP()
+        {
+            // Code page 1251 is not built into .NET; its provider is registered once for addLog.
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        }
+
         public CheckerNP()
         {
             _instance = Guid.NewGuid();
