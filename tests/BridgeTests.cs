@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
 using FormatCheck4BaseManaged;
 using FormatCheck4PX_Interfaces;
 using Xunit;
@@ -97,6 +99,46 @@ namespace Backend.Tests
                 Assert.Empty(messages.FirstOrDefault(ResultLevel.error));
                 Assert.Equal("значение не найдено в контейнере", Assert.Throws<Exception>(() => messages.FindOrThrow(ResultLevel.error)).Message);
                 Assert.Equal("", result.GetProtocol());
+            }
+        }
+        [Fact]
+        public void Dispose_CalledTwice_FreesEachNativePartOnce()
+        {
+            var batch = new ManagedDocumentBatch();
+            var document = Document(1, "1151001");
+            batch.Add("a.xml", document);
+            var message = new CheckMessagePX(CheckerType.task, ResultLevel.error, "a.xml", "text", "");
+            var result = new CheckResultPX();
+            result.AddMessage(message);
+
+            foreach (var part in new IDisposable[] { document, batch, batch.GetEnumerator(), (IDisposable)batch.GetMainDictionary(),
+                                                     batch.GetMainDictionary().GetEnumerator(), message, message.GetEnumerator(),
+                                                     (IDisposable)result.GetResultI(CheckerType.task), result })
+            {
+                part.Dispose();
+                part.Dispose();
+            }
+        }
+
+        [Fact]
+        public void NativeRead_AtAnOffset_FillsTheNativeBufferFromThatOffset()
+        {
+            var documentRead = typeof(ManagedDocument).GetMethod("read", BindingFlags.NonPublic | BindingFlags.Instance);
+            var reads = new Func<IntPtr, int, int, int>[]
+            {
+                new Cutter.StreamReader(new MemoryStream(new byte[] { 7, 8 })).read,
+                (buffer, offset, count) => (int)documentRead.Invoke(new ManagedDocument(new MemoryStream(new byte[] { 7, 8 })), new object[] { buffer, offset, count })
+            };
+            foreach (var read in reads)
+            {
+                IntPtr buffer = Marshal.AllocHGlobal(4);
+                Marshal.Copy(new byte[4], 0, buffer, 4);
+                var bytes = new byte[4];
+
+                Assert.Equal(2, read(buffer, 2, 2));
+                Marshal.Copy(buffer, bytes, 0, 4);
+                Marshal.FreeHGlobal(buffer);
+                Assert.Equal(new byte[] { 0, 0, 7, 8 }, bytes);
             }
         }
     }

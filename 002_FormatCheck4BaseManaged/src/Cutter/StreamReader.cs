@@ -18,15 +18,15 @@ namespace Cutter
         }
 
         /// <summary>
-        /// The managed array holds count bytes, so reading at a nonzero offset needs offset plus
-        /// count to fit in the array or Read throws. The whole array is always copied out, so the
-        /// native buffer must hold at least count bytes even when fewer are read.
+        /// Reads count bytes into a managed array and copies the whole array to the native buffer
+        /// at offset, so the native buffer must hold count bytes from offset even when fewer are
+        /// read.
         /// </summary>
         public int read(IntPtr buffer, int offset, int count)
         {
             byte[] managedBuffer = new byte[count];
-            int bytesRead = _stream.Read(managedBuffer, offset, count);
-            Marshal.Copy(managedBuffer, 0, buffer, managedBuffer.Length);
+            int bytesRead = _stream.Read(managedBuffer, 0, count);
+            Marshal.Copy(managedBuffer, 0, buffer + offset, managedBuffer.Length);
             return bytesRead;
         }
     }

@@ -110,6 +110,7 @@ namespace FormatCheck4BaseManaged
                     Module1.ReleaseSharedControlBlock(sharedCount);
                 }
                 Module1.delete(container);
+                _nativeContainer = null;
             }
         }
 
@@ -232,6 +233,7 @@ namespace FormatCheck4BaseManaged
                     Module1.ReleaseSharedControlBlock(sharedCount);
                 }
                 Module1.delete(container);
+                _nativeDocBatch = null;
             }
         }
 
@@ -342,6 +344,7 @@ namespace FormatCheck4BaseManaged
                     Module1.ReleaseSharedControlBlock(sharedCount);
                 }
                 Module1.delete(container);
+                _nativeContainer = null;
             }
         }
 

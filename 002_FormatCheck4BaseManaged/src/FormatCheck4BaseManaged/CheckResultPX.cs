@@ -40,6 +40,7 @@ namespace FormatCheck4BaseManaged {
                     // Frees the result's contents before deleting the struct that holds them.
                     NativeMethods.DestroyCheckResult(cr);
                     NativeMethods.delete(cr);
+                    _checkResult = null;
                 }
             }
         }
@@ -81,7 +82,7 @@ namespace FormatCheck4BaseManaged {
         }
 
         /// <summary>
-        /// The pointer is never cleared, so the finalizer must not run after Dispose.
+        /// Suppressing the finalizer keeps the native result from being looked at again after Dispose.
         /// </summary>
         public void Dispose() {
             Dispose(true);

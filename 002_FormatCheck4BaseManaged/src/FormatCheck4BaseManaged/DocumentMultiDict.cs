@@ -56,6 +56,7 @@ namespace FormatCheck4BaseManaged
                     Module1.ReleaseSharedControlBlock(sharedCount);
                 }
                 Module1.delete(container);
+                _nativeDocBatch = null;
             }
         }
 
@@ -188,6 +189,7 @@ namespace FormatCheck4BaseManaged
                     Module1.ReleaseSharedControlBlock(sharedCount);
                 }
                 Module1.delete(container);
+                _nativeContainer = null;
             }
         }
 

@@ -11,12 +11,15 @@ namespace FormatCheck4BaseManaged {
         protected unsafe NativeDocument* _nativeDocument;
         protected System.IO.Stream _content;
         protected StringStringMultiDictImplementation _dictionary;
+        private bool _ownsContent;
 
         ~ManagedDocument() {
             destroy();
         }
 
         private void DisposeManaged() {
+            if (_ownsContent)
+                Close();
             destroy();
         }
 
@@ -38,8 +41,9 @@ namespace FormatCheck4BaseManaged {
         public unsafe ManagedDocument(string fileName) {
             _nativeDocument = null;
             // FileMode.Open throws if the file does not exist. This instance owns the stream, and
-            // only Close disposes it.
-            _content = new System.IO.FileStream(fileName, System.IO.FileMode.Open);
+            // Close or Dispose disposes it.
+            _content = new System.IO.FileStream(fileName, System.IO.FileMode.Open, System.IO.FileAccess.Read);
+            _ownsContent = true;
             _dictionary = null;
             init();
         }
@@ -72,6 +76,7 @@ namespace FormatCheck4BaseManaged {
                     NativeMethods.ReleaseObject(ptr);
                 
                 NativeMethods.delete(document);
+                _nativeDocument = null;
             }
         }
 
@@ -82,8 +87,8 @@ namespace FormatCheck4BaseManaged {
         /// </summary>
         int read(System.IntPtr buffer, int offset, int count) {
             byte[] temp = new byte[count];
-            int result = _content.Read(temp, offset, count);
-            Marshal.Copy(temp, 0, buffer, temp.Length);
+            int result = _content.Read(temp, 0, count);
+            Marshal.Copy(temp, 0, buffer + offset, temp.Length);
             return result;
         }
 
@@ -101,8 +106,7 @@ namespace FormatCheck4BaseManaged {
         }
 
         /// <summary>
-        /// destroy leaves _nativeDocument set, so suppressing the finalizer is what keeps destroy
-        /// from running a second time.
+        /// Suppressing the finalizer keeps destroy from running again once Dispose has run.
         /// </summary>
         public void Dispose() {
             Dispose(true);

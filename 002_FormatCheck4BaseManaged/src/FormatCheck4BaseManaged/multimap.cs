@@ -35,6 +35,7 @@ namespace FormatCheck4BaseManaged
                 // Deletes only the 8-byte handle; the dictionary it points at is released through
                 // the control block, not here.
                 Module1.delete(ptr_);
+                _nativeContainer = null;
             }
         }
 
@@ -203,6 +204,7 @@ namespace FormatCheck4BaseManaged
                     Module1.ReleaseSharedControlBlock(sharedCount);
                 }
                 Module1.delete(container);
+                _nativeDocBatch = null;
             }
         }
 
