@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using FNSNDSCAWS;
 using FormatCheck4BaseManaged;
 using FormatCheck4PX_Interfaces;
@@ -49,16 +50,18 @@ namespace Backend.Tests
                    "</КнигаПокуп></Документ></Файл>";
         }
 
-        private string Settings(string checks = "true", string checker = "true", int? port = null)
+        private string Settings(string checks = "true", string checker = "true", int? port = null, string attributes = "", string parameters = "")
         {
             return "<FormatCheck_Batch_configuration><Checks enabled=\"" + checks + "\"><Check name=\"CheckerNP\" enabled=\"" + checker +
-                   "\" NdsNpServiceUrl=\"http://127.0.0.1:" + (port ?? _port) + "/FNSNDSCAWS\" MaxBatchSize=\"2\"/></Checks></FormatCheck_Batch_configuration>";
+                   "\" NdsNpServiceUrl=\"http://127.0.0.1:" + (port ?? _port) + "/FNSNDSCAWS\" MaxBatchSize=\"2\" " + attributes + "/></Checks>" +
+                   parameters + "</FormatCheck_Batch_configuration>";
         }
 
         /// <summary>
-        /// Runs the checker on a batch of one document as the engine does; gives the texts of the messages.
+        /// Runs the checker on a batch of one document as the engine does; gives the texts of the messages, those
+        /// that come in until the wait is over included.
         /// </summary>
-        private static List<string> Validate(string document, string settings, string knd = "1151001")
+        private static List<string> Validate(string document, string settings, string knd = "1151001", int wait = 0)
         {
             var batch = new ManagedDocumentBatch();
             batch.GetMainDictionary().Add("formatcheck_batch_settings", settings);
@@ -71,6 +74,7 @@ namespace Backend.Tests
             using (var result = new CheckResultPX())
             {
                 new CheckerNP().validate(batch, result);
+                Thread.Sleep(wait);
                 var messages = result.GetResultI(CheckerType.task).SelectMany(level => level.Value).ToList();
                 Assert.All(messages, message => Assert.Equal(FileName, message.FirstOrDefault("file")));
                 return messages.Select(message => message.FirstOrDefault("text")).ToList();
@@ -115,6 +119,32 @@ namespace Backend.Tests
 
             Assert.StartsWith(Header, Assert.Single(messages));
             Assert.DoesNotContain("7709999999", messages[0]);
+        }
+        [Fact]
+        public void Validate_ProxySectionWithAddressOnly_SendsThroughThatProxy()
+        {
+            var messages = Validate(Document("ИННЮЛ=\"7709999999\" КПП=\"770901001\""),
+                                    Settings(port: FreePort(), parameters: "<Parameters><Proxy ProxyUrl=\"http://127.0.0.1:" + _port + "\"/></Parameters>"));
+
+            Assert.Equal(new[] { Header + "Контрагент 7709999999/770901001 на дату 10.03.2015: ИНН не зарегистрирован" }, messages);
+        }
+
+        [Fact]
+        public void Validate_ElementWithKppOnly_WhenInvalidDetailsAreSent_StillChecksTheOthers()
+        {
+            var messages = Validate(Document("КПП=\"770101001\"", "ИННЮЛ=\"7709999999\" КПП=\"770901001\""), Settings(attributes: "SkipInvalidDetails=\"false\""));
+
+            Assert.Contains(messages, m => m.EndsWith("Контрагент 7709999999/770901001 на дату 10.03.2015: ИНН не зарегистрирован"));
+        }
+
+        [Fact]
+        public void Validate_MalformedDocument_ReportsTheParseErrorAndStopsSending()
+        {
+            var document = Document("ИННЮЛ=\"7709999999\" КПП=\"770901001\"", "ИННЮЛ=\"7702345678\" КПП=\"770201001\"").Replace("</Файл>", "");
+
+            var messages = Validate(document, Settings(), wait: 1000);
+
+            Assert.StartsWith("Unexpected end of file", Assert.Single(messages));
         }
     }
 }

@@ -71,7 +71,7 @@ namespace NdsCawsCheck
                         var knd = "";
                         var fileName = doc.Key;
                         // When fc_knd appears more than once, the last entry wins; an empty list
-                        // gives null, and null is not caught by the empty-string test below.
+                        // gives null.
                         foreach (var docDict in document.Dictionary())
                         {
                             switch (docDict.Key)
@@ -84,7 +84,7 @@ namespace NdsCawsCheck
 
                         // Without a document type the schema to check against cannot be chosen, so
                         // the document is skipped.
-                        if (knd == "")
+                        if (string.IsNullOrEmpty(knd))
                             continue;
 
                         // Формируем
@@ -249,11 +249,11 @@ namespace NdsCawsCheck
                                 }
 
                                 tmp = string.Empty + proxySection.Attributes("UseDefaultProxy").Select(a => a.Value).FirstOrDefault();
-                                // This reduces to "missing or true": an empty attribute makes it
-                                // true whatever ProxyUrl holds.
+                                // A missing attribute means the default proxy only when no ProxyUrl
+                                // is given.
                                 settings.UseDefaultProxy = 
                                     (string.IsNullOrEmpty(settings.ProxyUrl) && string.IsNullOrEmpty(tmp)) || 
-                                    string.IsNullOrEmpty(tmp) ||
+                                    !string.IsNullOrEmpty(tmp) &&
                                     Convert.ToBoolean(tmp);
 
                                 tmp = string.Empty + proxySection.Attributes("ProxyUsername").Select(a => a.Value).FirstOrDefault();

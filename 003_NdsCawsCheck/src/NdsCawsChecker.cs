@@ -61,7 +61,7 @@ namespace NdsCawsCheck
                 _positivestates.Clear();
                 // A state is either positive or has an error description. The -1 entry holds the
                 // fallback description used by BuildMessage.
-                if (mainStatus != "ok") _stateDescriptions.Add(-1, mainDescription);
+                _stateDescriptions.Add(-1, mainDescription);
                 foreach (var state in states.Elements())
                 {
                     var attr = state.Attribute("result");
@@ -173,13 +173,14 @@ namespace NdsCawsCheck
 
                 // A KPP is sent only when the INN is 10 characters long. A 12-character INN always
                 // goes with a null KPP, even if the file gave one.
-                var ndss = validNp.Select(a => new FNSNDSCAWS.NdsRequestNP() { DT = a.Date, INN = a.Inn, KPP = a.Inn.Length == 10 ? a.Kpp : null }).ToArray();
+                var ndss = validNp.Select(a => new FNSNDSCAWS.NdsRequestNP() { DT = a.Date, INN = a.Inn, KPP = !String.IsNullOrEmpty(a.Inn) && a.Inn.Length == 10 ? a.Kpp : null }).ToArray();
                 if (ndss.Any())
                 {
-                    sent += ndss.Count();
+                    System.Threading.Interlocked.Add(ref sent, ndss.Count());
                     int attempt = 0; /* попытки повторной передачи запроса */
                     BasicHttpBinding binding = new BasicHttpBinding()
-                    { MaxBufferSize = int.MaxValue, MaxReceivedMessageSize = 2147483647, UseDefaultWebProxy = _settings.UseDefaultProxy };
+                    { MaxBufferSize = int.MaxValue, MaxReceivedMessageSize = 2147483647, UseDefaultWebProxy = _settings.UseDefaultProxy,
+                      ProxyAddress = _settings.UseDefaultProxy || String.IsNullOrEmpty(_settings.ProxyUrl) ? null : new Uri(_settings.ProxyUrl) };
                     var npclient = new FNSNDSCAWS.FNSNDSCAWS_PortClient(binding, new EndpointAddress(new Uri(_settings.NdsNpServiceUrl)));
                     FNSNDSCAWS.NdsResponse npresult = null; string ex;
                     // Makes at most two attempts, because the pre-increment gives 1 and 2. A retry
@@ -197,15 +198,15 @@ namespace NdsCawsCheck
                         }
                         catch (Exception e)
                         {
-                            if (DispatchException(e, out ex)) { System.Threading.Thread.Sleep(100); continue; }  /* замена прокси, ожидание */
-                            // npresult can only be null here on the first failure. A failed second
-                            // attempt keeps a response object from the first try and only
-                            // overwrites its errMsg.
+                            if (DispatchException(e, out ex) && attempt < 2) { System.Threading.Thread.Sleep(100); continue; }  /* замена прокси, ожидание */
+                            // A failure that is not retried is reported through errMsg.
                             if (npresult == null) npresult = new FNSNDSCAWS.NdsResponse();
                             npresult.errMsg = ex;
                         }
                         break;
                     }
+                    // Abort releases the client's channel and never throws.
+                    npclient.Abort();
                     if (npresult != null)
                     {
                         ResponseQueue.Enqueue(npresult);
@@ -329,9 +330,7 @@ namespace NdsCawsCheck
 
         private string BuildMessage(NdsCawsData np)
         {
-            // State codes with no description fall back to key -1. That key exists only when the
-            // states element's own result is not "ok", so in that case this lookup throws for an
-            // unknown code.
+            // State codes with no description fall back to key -1.
             var state = _stateDescriptions.ContainsKey((int)np.State) ? _stateDescriptions[(int)np.State] : _stateDescriptions[-1];
             // The template key is built from which fields are present. Example: INN plus date with
             // no KPP gives "inn|date". Keys that are not found use the built-in default template.
@@ -433,118 +432,127 @@ namespace NdsCawsCheck
                 }
                 StartPools(_addResultcallback);
 
-                XmlReaderSettings xmloptions = new XmlReaderSettings()
+                try
                 {
-                    CheckCharacters = false,
-                    IgnoreWhitespace = true,
-                    IgnoreComments = true,
-                    DtdProcessing = DtdProcessing.Ignore,
-                    CloseInput = false
-                };
-                using (XmlReader xmlReader = XmlReader.Create(input, xmloptions))
-                {
-                    Hashtable checkingNdsCawsDataList = new Hashtable(10000, new NdsNpComparer());
-
-                    string nodePath = "";
-                    string date = "";
-                    Rule dateRule = null;
-                    // isStop lets an abort from the result side end parsing early.
-                    while (xmlReader.Read() && !isStop)
+                    XmlReaderSettings xmloptions = new XmlReaderSettings()
                     {
-                        int depth = xmlReader.Depth;
-                        if (xmlReader.NodeType == XmlNodeType.Element)
+                        CheckCharacters = false,
+                        IgnoreWhitespace = true,
+                        IgnoreComments = true,
+                        DtdProcessing = DtdProcessing.Ignore,
+                        CloseInput = false
+                    };
+                    using (XmlReader xmlReader = XmlReader.Create(input, xmloptions))
+                    {
+                        Hashtable checkingNdsCawsDataList = new Hashtable(10000, new NdsNpComparer());
+
+                        string nodePath = "";
+                        string date = "";
+                        Rule dateRule = null;
+                        // isStop lets an abort from the result side end parsing early.
+                        while (xmlReader.Read() && !isStop)
                         {
-                            nodePath += xmlReader.Name + '/';
-                            // ИдФайл is read only from a root element named Файл.
-                            if (depth == 0 && nodePath == "Файл/" && xmlReader.HasAttributes)
+                            int depth = xmlReader.Depth;
+                            if (xmlReader.NodeType == XmlNodeType.Element)
                             {
-                                IdDFileAttribute = xmlReader.GetAttribute("ИдФайл");
-                            }
-                            if (xmlReader.HasAttributes)
-                            {
-                                var attributes = new Dictionary<string, string>(xmlReader.AttributeCount);
+                                nodePath += xmlReader.Name + '/';
+                                // ИдФайл is read only from a root element named Файл.
+                                if (depth == 0 && nodePath == "Файл/" && xmlReader.HasAttributes)
+                                {
+                                    IdDFileAttribute = xmlReader.GetAttribute("ИдФайл");
+                                }
                                 if (xmlReader.HasAttributes)
                                 {
-                                    for (int i = 0; i < xmlReader.AttributeCount; i++)
+                                    var attributes = new Dictionary<string, string>(xmlReader.AttributeCount);
+                                    if (xmlReader.HasAttributes)
                                     {
-                                        xmlReader.MoveToAttribute(i);
-                                        attributes[xmlReader.Name] = xmlReader.Value;
+                                        for (int i = 0; i < xmlReader.AttributeCount; i++)
+                                        {
+                                            xmlReader.MoveToAttribute(i);
+                                            attributes[xmlReader.Name] = xmlReader.Value;
+                                        }
+                                        xmlReader.MoveToElement();
                                     }
-                                    xmlReader.MoveToElement();
-                                }
 
-                                NdsCawsData item = null;
-                                string eDate = "";
-                                Rule eRule = null;
+                                    NdsCawsData item = null;
+                                    string eDate = "";
+                                    Rule eRule = null;
 
-                                // Only attribute rules are applied here. Prior rules come first
-                                // and may be replaced by later prior rules. A non-prior rule only
-                                // fills a field that is still empty.
-                                foreach (var rule in _schema.Rules.Where(a => a.isAttribute).Where(a => attributes.ContainsKey(a.Evalute)))
-                                {
-                                    var value = attributes[rule.Evalute];
-                                    switch (rule.Target)
+                                    // Only attribute rules are applied here. Prior rules come first
+                                    // and may be replaced by later prior rules. A non-prior rule only
+                                    // fills a field that is still empty.
+                                    foreach (var rule in _schema.Rules.Where(a => a.isAttribute).Where(a => attributes.ContainsKey(a.Evalute)))
                                     {
-                                        case FieldType.date:
-                                            if (rule.isPrior || String.IsNullOrEmpty(eDate))
-                                            {
-                                                eDate = value;
-                                                eRule = rule;
-                                            }
-                                            break;
-                                        case FieldType.inn:
-                                            if (item == null) item = new NdsCawsData();
-                                            if (rule.isPrior || String.IsNullOrEmpty(item.Inn))
-                                            {
-                                                item.Inn = value;
-                                                item.RuleInn = rule;
-                                            }
-                                            break;
-                                        case FieldType.kpp:
-                                            if (item == null) item = new NdsCawsData();
-                                            if (rule.isPrior || String.IsNullOrEmpty(item.Kpp))
-                                            {
-                                                item.Kpp = value;
-                                                item.RuleKpp = rule;
-                                            }
-                                            break;
+                                        var value = attributes[rule.Evalute];
+                                        switch (rule.Target)
+                                        {
+                                            case FieldType.date:
+                                                if (rule.isPrior || String.IsNullOrEmpty(eDate))
+                                                {
+                                                    eDate = value;
+                                                    eRule = rule;
+                                                }
+                                                break;
+                                            case FieldType.inn:
+                                                if (item == null) item = new NdsCawsData();
+                                                if (rule.isPrior || String.IsNullOrEmpty(item.Inn))
+                                                {
+                                                    item.Inn = value;
+                                                    item.RuleInn = rule;
+                                                }
+                                                break;
+                                            case FieldType.kpp:
+                                                if (item == null) item = new NdsCawsData();
+                                                if (rule.isPrior || String.IsNullOrEmpty(item.Kpp))
+                                                {
+                                                    item.Kpp = value;
+                                                    item.RuleKpp = rule;
+                                                }
+                                                break;
+                                        }
                                     }
-                                }
 
-                                // The date is carried forward to later elements until another
-                                // element supplies one.
-                                if (!String.IsNullOrEmpty(eDate))
-                                {
-                                    date = eDate;
-                                    dateRule = eRule;
-                                }
+                                    // The date is carried forward to later elements until another
+                                    // element supplies one.
+                                    if (!String.IsNullOrEmpty(eDate))
+                                    {
+                                        date = eDate;
+                                        dateRule = eRule;
+                                    }
 
-                                if (item != null)
-                                {
-                                    // Takes the latest date seen, whether it came from this
-                                    // element or an earlier one.
-                                    item.Date = date;
-                                    item.RuleDate = dateRule;
-                                    AddToList(checkingNdsCawsDataList, item);
+                                    if (item != null)
+                                    {
+                                        // Takes the latest date seen, whether it came from this
+                                        // element or an earlier one.
+                                        item.Date = date;
+                                        item.RuleDate = dateRule;
+                                        AddToList(checkingNdsCawsDataList, item);
+                                    }
                                 }
                             }
+                            if (xmlReader.NodeType == XmlNodeType.EndElement || (xmlReader.NodeType == XmlNodeType.Element && xmlReader.IsEmptyElement))
+                            {
+                                // Pops the last segment off the path. An empty element gets no
+                                // EndElement, so it is popped here right after its push. Example:
+                                // "Файл/Документ/" becomes "Файл/".
+                                nodePath = nodePath.Substring(0, nodePath.TrimEnd('/').LastIndexOf('/') + 1);
+                            }
                         }
-                        if (xmlReader.NodeType == XmlNodeType.EndElement || (xmlReader.NodeType == XmlNodeType.Element && xmlReader.IsEmptyElement))
-                        {
-                            // Pops the last segment off the path. An empty element gets no
-                            // EndElement, so it is popped here right after its push. Example:
-                            // "Файл/Документ/" becomes "Файл/".
-                            nodePath = nodePath.Substring(0, nodePath.TrimEnd('/').LastIndexOf('/') + 1);
-                        }
-                    }
 
-                    // Flushes the final partial batch before the soft stop, so these items are
-                    // still sent.
-                    if (checkingNdsCawsDataList.Count > 0)
-                    {
-                        onlineRequestQueue.Enqueue(checkingNdsCawsDataList.Keys.OfType<NdsCawsData>().ToArray());
-                        checkingNdsCawsDataList.Clear();
+                        // Flushes the final partial batch before the soft stop, so these items are
+                        // still sent.
+                        if (checkingNdsCawsDataList.Count > 0)
+                        {
+                            onlineRequestQueue.Enqueue(checkingNdsCawsDataList.Keys.OfType<NdsCawsData>().ToArray());
+                            checkingNdsCawsDataList.Clear();
+                        }
                     }
+                }
+                catch
+                {
+                    // A document that cannot be read stops the senders and the result task.
+                    AbortPools();
+                    throw;
                 }
                 var result = WaitResult();
                 result.IdDFile = IdDFileAttribute;

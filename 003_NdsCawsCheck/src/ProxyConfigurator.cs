@@ -43,7 +43,7 @@ namespace NdsCawsCheck
                 request.Method = "POST";
                 request.ContentType = "application/soap+xml; charset=utf-8";
                 request.ContentLength = 0;
-                var response = request.GetResponse();
+                using var response = request.GetResponse();
                 _cacheProxy = proxy;
                 _proxyDiscovered = true;
                 AddLog( " Ok");
@@ -52,7 +52,7 @@ namespace NdsCawsCheck
             catch (WebException ex)
             {
                 // 500 ошибка считается за найдоную авторизацию, т.е. выходим.
-                var resp = ex.Response as HttpWebResponse;
+                using var resp = ex.Response as HttpWebResponse;
                 // Any HTTP error apart from 407 shows the proxy got through to the server, so the
                 // proxy is accepted.
                 if (resp != null && resp.StatusCode != HttpStatusCode.ProxyAuthenticationRequired)
