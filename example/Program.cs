@@ -89,7 +89,7 @@ namespace Example
                 Nds2015SourceFile source;
                 fixed (char* nativeName = file)
                 {
-                    source = new Nds2015SourceFile((std.cv*)nativeName, (std.jc*)GCHandle.ToIntPtr(nativeStream));
+                    source = new Nds2015SourceFile((std.NativeWideString*)nativeName, (std.NativeStream*)GCHandle.ToIntPtr(nativeStream));
                 }
                 Console.WriteLine("Filename: " + source.Filename);
                 Console.Out.Flush();

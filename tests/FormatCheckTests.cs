@@ -20,7 +20,7 @@ namespace Backend.Tests
         {
             fixed (char* nativeName = name)
             {
-                return new Nds2015SourceFile((std.cv*)nativeName, (std.jc*)GCHandle.ToIntPtr(GCHandle.Alloc(content)));
+                return new Nds2015SourceFile((std.NativeWideString*)nativeName, (std.NativeStream*)GCHandle.ToIntPtr(GCHandle.Alloc(content)));
             }
         }
 
@@ -28,7 +28,7 @@ namespace Backend.Tests
         {
             fixed (char* nativeName = fileName)
             {
-                Module1.InitAndLoadDocCircInfo((std.cv*)nativeName);
+                Module1.InitAndLoadDocCircInfo((std.NativeWideString*)nativeName);
             }
         }
 

@@ -4,9 +4,9 @@ using System.Reflection;
 
 internal partial class Module1
 {
-	internal static unsafe void InitAndLoadDocCircInfo(std.cv* fileName)
+	internal static unsafe void InitAndLoadDocCircInfo(std.NativeWideString* fileName)
 	{
-		DocCircInfoLoader.DocCircInfoLoaderClass.InitAndLoadDocCircInfo(fox(fileName));
+		DocCircInfoLoader.DocCircInfoLoaderClass.InitAndLoadDocCircInfo(ConvertWideString(fileName));
 	}
 
 	internal static System.Reflection.Assembly InnerAssemblyResolveEventHandler(object sender, System.ResolveEventArgs args)

@@ -45,14 +45,14 @@ internal partial class Module1
         *result = (FormatCheck.ResultLevel)level;
     }
 
-    internal static unsafe char* efq(std.cv* str)
+    internal static unsafe char* GetWideStringChars(std.NativeWideString* str)
     {
         return (char*)str;
     }
 
-    internal static unsafe string fox(std.cv* str)
+    internal static unsafe string ConvertWideString(std.NativeWideString* str)
     {
-        return new string(efq(str));
+        return new string(GetWideStringChars(str));
     }
 
     /// <summary>

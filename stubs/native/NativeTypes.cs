@@ -8,20 +8,18 @@ using System.Collections.Generic;
 namespace std
 {
     /// <summary>
-    /// A native wide string: cv* points at its null-terminated UTF-16 characters.
+    /// A native wide string: NativeWideString* points at its null-terminated UTF-16 characters.
     /// </summary>
-    public struct cv { }
-
-    /// <summary>
-    /// A native input stream: a System.IO.Stream behind a GCHandle, as NativeStream is.
-    /// </summary>
-    public struct jc { }
+    public struct NativeWideString { }
 
     /// <summary>
     /// A list of schema errors, only held.
     /// </summary>
-    public struct ca { }
+    public struct NativeSchemaErrorList { }
 
+    /// <summary>
+    /// A native input stream: a System.IO.Stream behind a GCHandle.
+    /// </summary>
     public struct NativeStream { }
     public struct NativeHandle { }
     public struct NativeMultiHandle { }

@@ -9,12 +9,12 @@ namespace FormatCheck.Managed
     string      _filename;
     ManagedStream _mngdStream;
 
-    public unsafe Nds2015SourceFile(std.cv* filename, std.jc* stlStreamh)
+    public unsafe Nds2015SourceFile(std.NativeWideString* filename, std.NativeStream* stlStream)
     {
       // Copied into a managed string here, so Filename does not depend on the native buffer
       // afterwards.
-      _filename = new string(Module1.efq(filename));
-      _mngdStream = new ManagedStream(stlStreamh);
+      _filename = new string(Module1.GetWideStringChars(filename));
+      _mngdStream = new ManagedStream(stlStream);
     }
 
     private void ReleaseManaged()

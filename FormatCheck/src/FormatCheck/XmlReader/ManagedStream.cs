@@ -11,7 +11,7 @@ namespace FormatCheck.XmlReader
     /// <summary>
     /// Pointer to the native stream this wrapper reads from.
     /// </summary>
-    private unsafe s* _stlStream;
+    private unsafe NativeStream* _stlStream;
 
     /// <summary>
     /// Always true; reads come from the native stream.

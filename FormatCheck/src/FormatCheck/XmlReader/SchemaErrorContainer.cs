@@ -8,10 +8,10 @@ namespace FormatCheck.XmlReader
     internal unsafe class SchemaErrorContainer
     {
         private bool* _currentXPathHasError;
-        private std.ca* _schemaErrorInfos;
+        private std.NativeSchemaErrorList* _schemaErrorInfos;
 
 
-        public SchemaErrorContainer (std.ca* schemaErrorInfos, bool* currentXPathHasError)
+        public SchemaErrorContainer (std.NativeSchemaErrorList* schemaErrorInfos, bool* currentXPathHasError)
         {
             this._currentXPathHasError = currentXPathHasError;
             this._schemaErrorInfos = schemaErrorInfos;
