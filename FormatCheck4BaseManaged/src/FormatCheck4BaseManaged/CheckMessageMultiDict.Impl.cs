@@ -48,7 +48,7 @@ namespace FormatCheck4BaseManaged
 
         public unsafe CheckMessageEnumerator(FormatCheck.CheckMessage* nativeContainer)
         {
-            _nativeDocBatch = (std.NativeCheckMessageMultiDict*)Module1.MakeNativeHandle(nativeContainer);
+            _nativeContainer = (std.NativeCheckMessageMultiDict*)Module1.MakeNativeHandle(nativeContainer);
         }
 
         public virtual unsafe bool MoveNext()

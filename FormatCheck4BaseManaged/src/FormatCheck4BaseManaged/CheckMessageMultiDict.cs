@@ -104,10 +104,10 @@ namespace FormatCheck4BaseManaged
             std.NativeCheckMessageMultiDict* container = _nativeContainer;
             if (container != null)
             {
-                uint sharedCount = ((uint*)container)[1];
-                if (sharedCount != 0U)
+                uint controlBlock = ((uint*)container)[1];
+                if (controlBlock != 0U)
                 {
-                    Module1.ReleaseSharedControlBlock(sharedCount);
+                    Module1.ReleaseSharedControlBlock(controlBlock);
                 }
                 Module1.delete(container);
                 _nativeContainer = null;
@@ -186,11 +186,11 @@ namespace FormatCheck4BaseManaged
         /// Handle layout matches the message dictionary: pointer in the first word, control block
         /// in the second.
         /// </summary>
-        protected unsafe std.NativeCheckMessageMultiDict* _nativeDocBatch;
+        protected unsafe std.NativeCheckMessageMultiDict* _nativeContainer;
 
         public unsafe virtual FormatCheck.CheckMessage* getNativeContainerRawPtr()
         {
-            return *(FormatCheck.CheckMessage**)_nativeDocBatch;
+            return *(FormatCheck.CheckMessage**)_nativeContainer;
         }
 
         public virtual KeyValuePair<string, ICollection<string>> Current
@@ -224,16 +224,16 @@ namespace FormatCheck4BaseManaged
         /// </summary>
         protected unsafe void destroy()
         {
-            std.NativeCheckMessageMultiDict* container = _nativeDocBatch;
+            std.NativeCheckMessageMultiDict* container = _nativeContainer;
             if (container != null)
             {
-                uint sharedCount = ((uint*)container)[1];
-                if (sharedCount != 0U)
+                uint controlBlock = ((uint*)container)[1];
+                if (controlBlock != 0U)
                 {
-                    Module1.ReleaseSharedControlBlock(sharedCount);
+                    Module1.ReleaseSharedControlBlock(controlBlock);
                 }
                 Module1.delete(container);
-                _nativeDocBatch = null;
+                _nativeContainer = null;
             }
         }
 
@@ -338,10 +338,10 @@ namespace FormatCheck4BaseManaged
             std.NativeCheckMessagesMultiDict* container = _nativeContainer;
             if (container != null)
             {
-                uint sharedCount = ((uint*)container)[1];
-                if (sharedCount != 0U)
+                uint controlBlock = ((uint*)container)[1];
+                if (controlBlock != 0U)
                 {
-                    Module1.ReleaseSharedControlBlock(sharedCount);
+                    Module1.ReleaseSharedControlBlock(controlBlock);
                 }
                 Module1.delete(container);
                 _nativeContainer = null;

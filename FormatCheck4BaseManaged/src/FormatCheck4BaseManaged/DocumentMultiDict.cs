@@ -50,10 +50,10 @@ namespace FormatCheck4BaseManaged
             std.NativeDocumentMultiDict* container = _nativeDocBatch;
             if (container != null)
             {
-                uint sharedCount = ((uint*)container)[1];
-                if (sharedCount != 0U)
+                uint controlBlock = ((uint*)container)[1];
+                if (controlBlock != 0U)
                 {
-                    Module1.ReleaseSharedControlBlock(sharedCount);
+                    Module1.ReleaseSharedControlBlock(controlBlock);
                 }
                 Module1.delete(container);
                 _nativeDocBatch = null;
@@ -183,10 +183,10 @@ namespace FormatCheck4BaseManaged
             std.NativeDocumentMultiDict* container = _nativeContainer;
             if (container != null)
             {
-                uint sharedCount = ((uint*)container)[1];
-                if (sharedCount != 0U)
+                uint controlBlock = ((uint*)container)[1];
+                if (controlBlock != 0U)
                 {
-                    Module1.ReleaseSharedControlBlock(sharedCount);
+                    Module1.ReleaseSharedControlBlock(controlBlock);
                 }
                 Module1.delete(container);
                 _nativeContainer = null;

@@ -18,23 +18,23 @@ namespace FormatCheck4BaseManaged
 
         protected unsafe void destroy()
         {
-            std.NativeStringMultiDict* ptr_;
+            std.NativeStringMultiDict* container;
 
-            ptr_ = _nativeContainer;
-            if (ptr_ != null)
+            container = _nativeContainer;
+            if (container != null)
             {
-                uint PcatrV;
+                uint controlBlock;
                 // The second 32-bit word is the shared control block; zero means no block, so
                 // nothing is released.
-                PcatrV = ((uint*)ptr_)[1];
+                controlBlock = ((uint*)container)[1];
 
-                if (PcatrV != 0U)
+                if (controlBlock != 0U)
                 {
-                    Module1.ReleaseSharedControlBlock(PcatrV);
+                    Module1.ReleaseSharedControlBlock(controlBlock);
                 }
                 // Deletes only the 8-byte handle; the dictionary it points at is released through
                 // the control block, not here.
-                Module1.delete(ptr_);
+                Module1.delete(container);
                 _nativeContainer = null;
             }
         }
@@ -72,18 +72,18 @@ namespace FormatCheck4BaseManaged
         /// </summary>
         public virtual String FirstOrDefault(String Key)
         {
-            ICollection<String> PmtrV = null;
+            ICollection<String> values = null;
 
-            if (!TryGetValue(Key, ref PmtrV))
+            if (!TryGetValue(Key, ref values))
             {
                 return "";
             }
-            IEnumerator<String> PmtrV1 = PmtrV.GetEnumerator();
-            if (!PmtrV1.MoveNext())
+            IEnumerator<String> enumerator = values.GetEnumerator();
+            if (!enumerator.MoveNext())
             {
                 return "";
             }
-            return PmtrV1.Current;
+            return enumerator.Current;
         }
 
         /// <summary>
@@ -92,18 +92,18 @@ namespace FormatCheck4BaseManaged
         /// </summary>
         public virtual String FindOrThrow(String Key)
         {
-            ICollection<String> PmtrV = null;
-            bool status = TryGetValue(Key, ref PmtrV);
-            if (!status)
+            ICollection<String> values = null;
+            bool found = TryGetValue(Key, ref values);
+            if (!found)
             {
                 throw new Exception("значение не найдено в контейнере");
             }
-            IEnumerator<String> PmtrV1 = PmtrV.GetEnumerator();
-            if (!PmtrV1.MoveNext())
+            IEnumerator<String> enumerator = values.GetEnumerator();
+            if (!enumerator.MoveNext())
             {
                 throw new Exception("значение не найдено в контейнере");
             }
-            return PmtrV1.Current;
+            return enumerator.Current;
         }
 
         public virtual bool IsReadOnly
@@ -157,11 +157,11 @@ namespace FormatCheck4BaseManaged
         /// Same 8-byte handle layout as the dictionary wrapper: pointer in the first word, shared
         /// control block in the second.
         /// </summary>
-        protected unsafe std.NativeStringMultiDict* _nativeDocBatch;
+        protected unsafe std.NativeStringMultiDict* _nativeContainer;
 
         public unsafe virtual FormatCheck.Dictionary* getNativeContainerRawPtr()
         {
-            return *(FormatCheck.Dictionary**)_nativeDocBatch;
+            return *(FormatCheck.Dictionary**)_nativeContainer;
         }
 
         public virtual KeyValuePair<String, ICollection<String>> Current
@@ -195,16 +195,16 @@ namespace FormatCheck4BaseManaged
         /// </summary>
         protected unsafe void destroy()
         {
-            std.NativeStringMultiDict* container = _nativeDocBatch;
+            std.NativeStringMultiDict* container = _nativeContainer;
             if (container != null)
             {
-                uint sharedCount = ((uint*)container)[1];
-                if (sharedCount != 0U)
+                uint controlBlock = ((uint*)container)[1];
+                if (controlBlock != 0U)
                 {
-                    Module1.ReleaseSharedControlBlock(sharedCount);
+                    Module1.ReleaseSharedControlBlock(controlBlock);
                 }
                 Module1.delete(container);
-                _nativeDocBatch = null;
+                _nativeContainer = null;
             }
         }
 

@@ -53,7 +53,7 @@ namespace FormatCheck4BaseManaged
 
         public unsafe StringMultiDictEnumerator(FormatCheck.Dictionary* nativeContainer)
         {
-            _nativeDocBatch = (std.NativeStringMultiDict*)Module1.MakeNativeHandle(nativeContainer);
+            _nativeContainer = (std.NativeStringMultiDict*)Module1.MakeNativeHandle(nativeContainer);
         }
 
         public virtual unsafe bool MoveNext()
