@@ -13,10 +13,8 @@ internal partial class Module1
 	{
 		string assemblyPath;
 		System.Reflection.Assembly result;
-		System.Reflection.Assembly loaded;
 		string directory = null;
 		assemblyPath = null;
-		loaded = null;
 		directory = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
 		// Only the simple name of the requested assembly is used; version, culture and public key
 		// token are dropped, so any file with that name plus ".dll" in the tool's folder is
@@ -29,8 +27,7 @@ internal partial class Module1
 		}
 		else
 		{
-			loaded = System.Reflection.Assembly.LoadFrom(assemblyPath);
-			result = loaded;
+			result = System.Reflection.Assembly.LoadFrom(assemblyPath);
 		}
 		return result;
 	}

@@ -34,7 +34,7 @@ namespace NdsCawsCheck
         private readonly object _sync = new object();
         private long prepared;
         private long sent;
-        private long dublicates;
+        private long duplicates;
 
         private readonly NdsCawsCheckerSettings _settings;
         private Func<string, bool, bool> _addResultcallback;
@@ -97,7 +97,7 @@ namespace NdsCawsCheck
                         {
                             Target = (FieldType)Enum.Parse(typeof(FieldType), rule.Attribute("target").Value),
                             isAttribute = eval.StartsWith("@"),
-                            Evalute = eval.TrimStart('@'),
+                            Evaluate = eval.TrimStart('@'),
                             isPrior = rule.Attributes("prior").Select(a => a.Value == "true").FirstOrDefault(),
                             Pattern = rule.Attribute("pattern").Value,
                             Length = Convert.ToInt32(rule.Attribute("length").Value),
@@ -144,7 +144,7 @@ namespace NdsCawsCheck
                 // so failure just means poll again.
                 if (onlineRequestQueue.IsEmpty || !onlineRequestQueue.TryDequeue(out np)) { System.Threading.Thread.Sleep(100); continue; }
 
-                #region Validationg
+                #region Validating
                 var validNp = new List<NdsCawsData>();
                 var localResult = new List<FNSNDSCAWS.NdsResponseNP>();
                 if (_settings.SkipInvalidDetails)
@@ -179,7 +179,7 @@ namespace NdsCawsCheck
                     System.Threading.Interlocked.Add(ref sent, ndss.Count());
                     int attempt = 0; /* попытки повторной передачи запроса */
                     BasicHttpBinding binding = new BasicHttpBinding()
-                    { MaxBufferSize = int.MaxValue, MaxReceivedMessageSize = 2147483647, UseDefaultWebProxy = _settings.UseDefaultProxy,
+                    { MaxBufferSize = int.MaxValue, MaxReceivedMessageSize = int.MaxValue, UseDefaultWebProxy = _settings.UseDefaultProxy,
                       ProxyAddress = _settings.UseDefaultProxy || String.IsNullOrEmpty(_settings.ProxyUrl) ? null : new Uri(_settings.ProxyUrl) };
                     var npclient = new FNSNDSCAWS.FNSNDSCAWS_PortClient(binding, new EndpointAddress(new Uri(_settings.NdsNpServiceUrl)));
                     FNSNDSCAWS.NdsResponse npresult = null; string ex;
@@ -246,11 +246,11 @@ namespace NdsCawsCheck
                         message = String.Format("Сервис по адресу {0} не доступен.", _settings.NdsNpServiceUrl);
                         return false;
                     case WebExceptionStatus.ProtocolError:
-                        // Response is typed as WebResponse. The double cast throws if it is not an
+                        // Response is typed as WebResponse. The cast throws if it is not an
                         // HttpWebResponse.
-                        var webrespose = (HttpWebResponse)(object)(ex as WebException).Response;
-                        if (webrespose != null)
-                            switch (webrespose.StatusCode)
+                        var webResponse = (HttpWebResponse)(ex as WebException).Response;
+                        if (webResponse != null)
+                            switch (webResponse.StatusCode)
                             {
                                 case HttpStatusCode.ProxyAuthenticationRequired:
                                     message = "Неверно указаны настройки прокси сервера.";
@@ -385,7 +385,7 @@ namespace NdsCawsCheck
             // Duplicates, as decided by NdsNpComparer, overwrite the same key, so Count stays the
             // same. prepared counts every accepted item, including duplicates.
             list[data] = -1;
-            if(list.Count == orgCount) dublicates++;
+            if(list.Count == orgCount) duplicates++;
 
             // A batch is flushed when it reaches exactly MaxBatchSize. If that setting is 0 or
             // less, no batch is flushed here, and everything goes out in one final batch after
@@ -417,7 +417,7 @@ namespace NdsCawsCheck
                 isSoftStopResponse = false;
                 prepared = 0;
                 sent = 0;
-                dublicates = 0;
+                duplicates = 0;
 
                 // The stream must be seekable. It is rewound before and after parsing so the
                 // caller can read it again.
@@ -481,9 +481,9 @@ namespace NdsCawsCheck
                                     // Only attribute rules are applied here. Prior rules come first
                                     // and may be replaced by later prior rules. A non-prior rule only
                                     // fills a field that is still empty.
-                                    foreach (var rule in _schema.Rules.Where(a => a.isAttribute).Where(a => attributes.ContainsKey(a.Evalute)))
+                                    foreach (var rule in _schema.Rules.Where(a => a.isAttribute).Where(a => attributes.ContainsKey(a.Evaluate)))
                                     {
-                                        var value = attributes[rule.Evalute];
+                                        var value = attributes[rule.Evaluate];
                                         switch (rule.Target)
                                         {
                                             case FieldType.date:
@@ -558,7 +558,7 @@ namespace NdsCawsCheck
                 result.IdDFile = IdDFileAttribute;
                 result.PreparedNp = prepared;
                 result.Sent = sent;
-                result.Dublicates = dublicates;
+                result.Duplicates = duplicates;
 
                 input.Position = 0;
                 return result;

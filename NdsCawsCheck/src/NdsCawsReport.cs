@@ -24,7 +24,7 @@ namespace NdsCawsCheck
 
         public long Sent { get; set; }
 
-        public long Dublicates { get; set; }
+        public long Duplicates { get; set; }
 
         public long ProcessedUl { get; set; }
 

@@ -105,7 +105,7 @@ namespace NdsCawsCheck
                 
                 // Credentials assigned to this object further down change the shared
                 // DefaultWebProxy itself.
-                var proxy = WebRequest.DefaultWebProxy ?? DefaultProxy; ;
+                var proxy = WebRequest.DefaultWebProxy ?? DefaultProxy;
 
                 // Пытаемся без авторизации и от имени приложения
                 if (CheckProxyForRequest(proxy, tourl , "check DefaultWebProxy"))

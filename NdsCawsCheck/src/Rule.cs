@@ -8,7 +8,7 @@ namespace NdsCawsCheck
     /// </summary>
     class Rule
     {
-        public string Evalute { get; set; }
+        public string Evaluate { get; set; }
 
         public bool isAttribute { get; set; }
 

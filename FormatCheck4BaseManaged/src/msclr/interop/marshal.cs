@@ -30,7 +30,7 @@ namespace msclr.interop
         /// <summary>
         /// Entries that are not IDisposable are skipped.
         /// </summary>
-        private void DisposeClenupListElements()
+        private void DisposeCleanupListElements()
         {
             foreach (object disposableObj in _clean_up_list)
             {
@@ -53,7 +53,7 @@ namespace msclr.interop
             // each node relies on its own finalizer otherwise.
             if (disposing)
             {
-                DisposeClenupListElements();
+                DisposeCleanupListElements();
             }
         }
 
@@ -105,8 +105,7 @@ namespace msclr.interop
         /// </summary>
         public unsafe HGlobalUnicodeString(char** _to_object, string _from_object)
         {
-            IntPtr ptr_0x0 = Marshal.StringToHGlobalUni(_from_object);
-            this._ip = ptr_0x0;
+            this._ip = Marshal.StringToHGlobalUni(_from_object);
             *_to_object = (char*)this._ip.ToPointer();
         }
 
